@@ -11,17 +11,26 @@ public enum UiLanguage
     Default,
     English,
     Chinese,
+    Japanese,
 }
 
 /// <summary>Fault-injection stage applied to incoming SMTP transactions.</summary>
 public enum SmtpSimulationStage
 {
     /// <summary>Respond with faults during the SMTP DATA command.</summary>
-    Data,
+    DataStart,
     /// <summary>Respond with faults during the RCPT TO command.</summary>
     RcptTo,
     /// <summary>Respond with faults during the MAIL FROM command.</summary>
     MailFrom,
+    /// <summary>Respond with faults in place of the greeting when a client connects.</summary>
+    Connection,
+    /// <summary>Respond with faults during the EHLO or HELO command.</summary>
+    Helo,
+    /// <summary>Respond with faults during the AUTH command.</summary>
+    Authentication,
+    /// <summary>Respond with faults after the message data has been received.</summary>
+    DataEnd,
 }
 
 /// <summary>Severity of the simulated SMTP fault response.</summary>
@@ -31,6 +40,10 @@ public enum SmtpSimulationMode
     Error4xx,
     /// <summary>Permanent rejection (5xx).</summary>
     Error5xx,
+    /// <summary>Only the first matching transaction receives the fault.</summary>
+    Once,
+    /// <summary>Matching transactions receive the fault with the configured probability.</summary>
+    Probability,
 }
 
 /// <summary>Persisted, user-editable application settings stored as JSON.</summary>

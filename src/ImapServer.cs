@@ -134,7 +134,7 @@ internal sealed class ImapServer
         {
             stream = client.GetStream();
             // Disposing the client on shutdown aborts any pending read or write in this session.
-            await using (var cancelClient = stop.Register(client.Dispose))
+            using (var cancelClient = stop.Register(client.Dispose))
             {
                 try
                 {
@@ -535,7 +535,7 @@ internal sealed class ImapServer
             }
             // The section text is whatever lies between the brackets. SectionBytes decides what it
             // returns.
-            var bodyMatch = Regex.Match(requested, @"(?:BODY(?:\.PEEK)?|RFC822)\[(.*?)\]|\bRFC822\b", RegexOptions.IgnoreCase);
+            var bodyMatch = Regex.Match(requested, @"(?:BODY(?:\.PEEK)?|RFC822)\[(.*?)\]|\bRFC822\b(?!\.SIZE)", RegexOptions.IgnoreCase);
             if (!bodyMatch.Success)
             {
                 await SendLineAsync($"* {index + 1} FETCH ({string.Join(' ', items)})").ConfigureAwait(false);
@@ -553,7 +553,7 @@ internal sealed class ImapServer
             // text is sized correctly.
             await SendBytesAsync(Encoding.UTF8.GetBytes($"* {index + 1} FETCH ({string.Join(' ', items)}{(items.Count > 0 ? " " : "")}{item} {{{bytes.Length}}}\r\n")).ConfigureAwait(false);
             await SendBytesAsync(bytes).ConfigureAwait(false);
-            await SendBytesAsync(Encoding.ASCII.GetBytes("\r\n)\r\n")).ConfigureAwait(false);
+            await SendBytesAsync(Encoding.ASCII.GetBytes(")\r\n")).ConfigureAwait(false);
         }
 
         async Task StoreAsync(string tag, string argument, bool byUid)
@@ -807,7 +807,7 @@ internal sealed class ImapServer
         // This is the value of "*": the highest UID for UID commands, otherwise the message count.
         var maximum = checked((uint)(byUid && snapshot.Length > 0
             ? snapshot.Max(message => Uid(message))
-            : snapshot.Length));
+            : (uint)snapshot.Length));
         var ranges = new List<(uint Start, uint End)>();
         foreach (var part in set.Split(',', StringSplitOptions.RemoveEmptyEntries))
         {

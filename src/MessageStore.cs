@@ -84,7 +84,7 @@ internal sealed class MessageStore
     /// <summary>
     /// Without a database these return null or do nothing; IMAP state is not kept in memory.
     /// </summary>
-    public (uint UnreadCount, string[] Flags)? LoadImapState(string id)
+    public (uint Uid, string[] Flags)? LoadImapState(string id)
     {
         return _database?.LoadImapState(id);
     }

@@ -142,9 +142,10 @@ internal sealed class PopServer
             acquired = true;
             // Message numbers refer to this snapshot for the whole session. Messages that arrive
             // later are not visible until the client reconnects.
-            var snapshot = _messages.All;
+            var snapshot = _messages.Snapshot();
             var deleted = new HashSet<int>();
             var userAccepted = false;
+            var userName = "";
             var authenticated = false;
             client.ReceiveTimeout = 10 * 60 * 1000;
             client.SendTimeout = 30 * 1000;
@@ -217,7 +218,7 @@ internal sealed class PopServer
             {
                 if (deleted.Count == 0)
                     return;
-                _messages.Delete(deleted.Select(index => snapshot[index].UniqueId).ToArray());
+                _messages.Remove(deleted.Select(index => snapshot[index].UniqueId).ToArray());
                 MessagesDeleted?.Invoke();
             }
 
@@ -263,7 +264,8 @@ internal sealed class PopServer
                             // Each USER resets authentication, so a PASS has to follow the latest
                             // accepted USER.
                             authenticated = false;
-                            userAccepted = string.Equals(argument, settings.PopUsername ?? "", StringComparison.Ordinal);
+                            userName = argument;
+                            userAccepted = settings.PopAcceptAnyCredentials || string.Equals(argument, settings.PopUserName, StringComparison.Ordinal);
                             await Send(userAccepted
                                 ? "+OK User accepted" : "-ERR Authentication failed");
                         }
@@ -273,8 +275,8 @@ internal sealed class PopServer
                             await Send("-ERR Unsupported command");
                         else
                         {
-                            authenticated = userAccepted && SettingsWindow.CheckNetworkPassword(
-                                argument, settings.PopPassword ?? "");
+                            authenticated = userAccepted && settings.MatchesPopCredentials(
+                                userName, argument);
                             await Send(authenticated
                                 ? "+OK Mailbox ready" : "-ERR Authentication failed");
                         }
@@ -288,7 +290,7 @@ internal sealed class PopServer
                         // The count and the octet sum both leave out marked messages. The sum is a
                         // long so many large messages cannot overflow.
                         var remaining = snapshot.Where((_, i) => !deleted.Contains(i)).ToArray();
-                        await Send($"+OK {remaining.Length} {remaining.Sum(static message => (long)Size(message))}");
+                        await Send($"+OK {remaining.Length} {remaining.Sum(message => (long)Size(message))}");
                         break;
                     case "LIST":
                     case "UIDL":

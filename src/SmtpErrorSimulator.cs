@@ -11,6 +11,19 @@ namespace Smtp4DevLite;
 internal readonly record struct SmtpSimulationContext(string Sender = "", string Recipient = "", string Subject = "");
 
 /// <summary>
+/// What a simulated fault did to the SMTP exchange.
+/// </summary>
+internal enum SmtpSimulationResult
+{
+    /// <summary>No fault applied; the command proceeds.</summary>
+    None,
+    /// <summary>The fault response was sent in place of the normal reply.</summary>
+    Replied,
+    /// <summary>The connection is to be closed.</summary>
+    Disconnected,
+}
+
+/// <summary>
 /// Determines whether a configured SMTP error simulation should affect a transaction.
 /// Simulates SMTP Errors
 /// </summary>
