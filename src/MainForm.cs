@@ -91,6 +91,7 @@ internal sealed class MainForm : Form
         _server.SessionStarted += session => { _database.SaveSession(session); Ui(() => AddSession(session)); };
         _server.SessionUpdated += session => { _database.SaveSession(session); Ui(() => RefreshSession(session)); };
         _server.ListenerFailed += ex => Ui(() => ListenerError(ex));
+        _server.DiagnosticMessage += LogWindow.Write;
         _popServer.MessagesDeleted += () => Ui(SyncMailboxDeletions);
         _popServer.ListenerFailed += ex => Ui(() => PopListenerError(ex));
         _imapServer.MessagesDeleted += () => Ui(SyncMailboxDeletions);
@@ -578,7 +579,7 @@ internal sealed class MainForm : Form
         // Only after that is it removed from _messages, so the lookup must come before RemoveAt.
         while (_messages.Count > Math.Max(1, _settings.MaxMessagesToKeep))
         {
-            _messageStore.Remove(_messages[0].UniqueId);
+            _messageStore.Remove([_messages[0].UniqueId]);
             var oldItem = _messageList.Items.Cast<ListViewItem>().FirstOrDefault(existing => existing.Tag == _messages[0]);
             if (oldItem is not null) _messageList.Items.Remove(oldItem);
             _messages.RemoveAt(0);
@@ -703,7 +704,7 @@ internal sealed class MainForm : Form
     {
         if (_messageList.SelectedItems.Count == 0) return;
         var item = _messageList.SelectedItems[0];
-        _messageStore.Remove(((ReceivedMessage)item.Tag).UniqueId);
+        _messageStore.Remove([((ReceivedMessage)item.Tag).UniqueId]);
         // The message is removed by reference, using the same object held in the item's Tag.
         _messages.Remove((ReceivedMessage)item.Tag);
         _messageList.Items.Remove(item);

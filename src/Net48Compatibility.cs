@@ -1,6 +1,7 @@
 // What .NET Framework 4.8 lacks and Polyfill does not give, each piece only as big as its callers need.
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
@@ -37,8 +38,37 @@ namespace Smtp4DevLite
         private static partial Regex EncodedWordRegex() => EncodedWord;
     }
 
+    /// <summary>What the modern Windows Forms SDK generates for Program.Main.</summary>
+    internal static class ApplicationConfiguration
+    {
+        public static void Initialize()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+        }
+    }
+
     internal static class Net48Compatibility
     {
+        private static readonly ConditionalWeakTable<TextBox, Label> Placeholders = new();
+
+        extension(TextBox box)
+        {
+            /// <summary>The hint shown in grey while the box is empty.</summary>
+            public string PlaceholderText
+            {
+                get => Placeholders.TryGetValue(box, out var hint) ? hint.Text : string.Empty;
+                set => Placeholders.GetValue(box, owner =>
+                {
+                    var hint = new Label { AutoSize = true, ForeColor = SystemColors.GrayText, Cursor = Cursors.IBeam };
+                    hint.Click += (_, _) => owner.Focus();
+                    owner.TextChanged += (_, _) => hint.Visible = owner.TextLength == 0;
+                    owner.Controls.Add(hint);
+                    return hint;
+                }).Text = value;
+            }
+        }
+
         public static async Task AuthenticateAsServerAsync(this SslStream stream,
             SslServerAuthenticationOptions options, CancellationToken cancellationToken)
         {

@@ -3,6 +3,8 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Smtp4DevLite.Tests;
 
 /// <summary>HOME and the settings folder point at a temporary folder before any test runs.</summary>
