@@ -47,4 +47,31 @@ public class ParserTests
         Assert.Equal($"Decoded size: {size:N0} bytes", UiText.Format($"デコード後のサイズ: {size:N0} バイト"));
         Assert.Equal("未翻訳", UiText.Get("未翻訳"));
     }
+
+    [Fact]
+    public void NotificationsAreReleasedOncePerWindow()
+    {
+        var clock = new ManualClock();
+        var batcher = new MailNotificationBatcher(() => TimeSpan.FromSeconds(2), clock);
+        Assert.Equal(new MailNotificationBatch(1, "a", "x"), batcher.Add("a", "x"));
+        Assert.Null(batcher.Add("b", "y"));
+        Assert.Null(batcher.Add("c", "z"));
+        clock.Now = 1500;
+        Assert.Equal(500, batcher.NextTickMilliseconds);
+        Assert.Null(batcher.Flush());
+        clock.Now = 2000;
+        Assert.Equal(new MailNotificationBatch(2, "c", "z"), batcher.Flush());
+        clock.Now = 4500;
+        Assert.Equal(new MailNotificationBatch(1, "d", "w"), batcher.Add("d", "w"));
+        var fallback = new MailNotificationBatcher(() => TimeSpan.Zero, clock);
+        fallback.Add("e", "v");
+        Assert.Equal(TimeSpan.FromSeconds(5), fallback.Duration);
+    }
+
+    private sealed class ManualClock : TimeProvider
+    {
+        public long Now;
+        public override long GetTimestamp() => Now;
+        public override long TimestampFrequency => 1000;
+    }
 }

@@ -121,9 +121,9 @@ public class WindowTests
     }
 
     [Fact]
-    public void ReceivedMailIsListedSearchedAndDeleted()
+    public void ReceivedMailIsListedWithinTheRetentionLimitSearchedAndDeleted()
     {
-        var settings = SaveSettings();
+        var settings = SaveSettings(change => change.MaxMessagesToKeep = 2);
         OnUiThread(() =>
         {
             var form = Open(out var store);
@@ -131,11 +131,13 @@ public class WindowTests
             Pump(() => status.Text.StartsWith($"SMTP: listening on {settings.Port}"));
             var messages = (TabPage)Find<TabControl>(form).TabPages[0];
             var list = Find<ListView>(messages);
-            SendMail(settings, "alpha");
-            Pump(() => list.Items.Count == 1);
-            SendMail(settings, "beta");
-            Pump(() => list.Items.Count == 2);
+            foreach (var subject in new[] { "old", "alpha", "beta" })
+            {
+                SendMail(settings, subject);
+                Pump(() => list.Items.Cast<ListViewItem>().Any(item => item.SubItems[1].Text == subject));
+            }
             Assert.Equal(["alpha", "beta"], list.Items.Cast<ListViewItem>().Select(item => item.SubItems[1].Text));
+            Assert.Equal(["alpha", "beta"], store.Snapshot().Select(message => message.Subject));
 
             var search = Find<TextBox>(messages);
             Assert.Equal("Search subjects", search.PlaceholderText);
@@ -303,9 +305,12 @@ public class WindowTests
             WithDialog(() => Button(form, "Settings").PerformClick(), dialog =>
             {
                 Find<NumericUpDown>(dialog, box => box.AccessibleName == "Port").Value = newPort;
+                Find<CheckBox>(dialog, box => box.Text == "Enable SMTP fault simulation").Checked = true;
                 Button(dialog, "OK").PerformClick();
             });
             Assert.StartsWith($"SMTP: listening on {newPort}", status.Text);
+            Assert.EndsWith(" / Fault simulation: ON", status.Text);
+            Assert.Equal(AppTheme.Error, status.ForeColor);
             Assert.Equal(newPort, AppSettings.Load().Port);
             using (var client = new LineClient(newPort))
                 Assert.StartsWith("220", client.ReadLine());
