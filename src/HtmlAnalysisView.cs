@@ -40,9 +40,9 @@ internal sealed class HtmlAnalysisView : UserControl
             {
                 var source = Attribute(tag, "src") ?? string.Empty;
                 yield return [UiText.Get("画像"), Shorten(source),
-                    source.StartsWith("cid:", StringComparison.OrdinalIgnoreCase) ? UiText.Get("インライン (cid:)")
-                    : source.StartsWith("data:", StringComparison.OrdinalIgnoreCase) ? UiText.Get("埋め込み (data:)")
-                    : UiText.Get("外部")];
+                    // MailParser has already turned the cid: references it could resolve into data: URIs.
+                    source.StartsWith("cid:", StringComparison.OrdinalIgnoreCase) || source.StartsWith("data:", StringComparison.OrdinalIgnoreCase)
+                        ? UiText.Get("メッセージ内 (cid:/data:)") : UiText.Get("外部")];
             }
             else if (name != "link" || (Attribute(tag, "rel") ?? "").IndexOf("stylesheet", StringComparison.OrdinalIgnoreCase) >= 0)
             {

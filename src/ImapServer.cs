@@ -508,7 +508,8 @@ internal sealed class ImapServer
             var requested = argument[(space + 1)..].Trim();
             foreach (var index in ResolveSet(set, snapshot, byUid))
             {
-                await FetchItemAsync(index, requested).ConfigureAwait(false);
+                // A UID FETCH reply always carries the UID (RFC 3501, 6.4.8).
+                await FetchItemAsync(index, byUid ? "UID " + requested : requested).ConfigureAwait(false);
             }
             await SendTaggedOkAsync(tag, (byUid ? "UID " : "") + "FETCH completed").ConfigureAwait(false);
         }
@@ -531,7 +532,8 @@ internal sealed class ImapServer
             }
             if (requested.Contains("INTERNALDATE", StringComparison.OrdinalIgnoreCase))
             {
-                items.Add("INTERNALDATE \"" + message.ReceivedAt.ToString("dd-MMM-yyyy HH:mm:ss zzz", CultureInfo.InvariantCulture) + "\"");
+                // IMAP's zone is +hhmm, so the colon that "zzz" writes at position 24 is dropped.
+                items.Add("INTERNALDATE \"" + message.ReceivedAt.ToString("dd-MMM-yyyy HH:mm:ss zzz", CultureInfo.InvariantCulture).Remove(24, 1) + "\"");
             }
             // The section text is whatever lies between the brackets. SectionBytes decides what it
             // returns.

@@ -32,7 +32,7 @@ namespace Smtp4DevLite
     internal static partial class MailParser
     {
         private static readonly Regex CidReference = new(@"cid:([^\s""'<>\)]+)", RegexOptions.IgnoreCase);
-        private static readonly Regex EncodedWord = new(@"=\?([^?]+)\?([bqBQ])\?([^?]+)\?=");
+        private static readonly Regex EncodedWord = new(@"=\?([^?]+)\?([bqBQ])\?([^?]+)\?=(?:\s+(?==\?[^?]+\?[bqBQ]\?[^?]+\?=))?");
 
         private static partial Regex CidReferenceRegex() => CidReference;
         private static partial Regex EncodedWordRegex() => EncodedWord;

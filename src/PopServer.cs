@@ -222,6 +222,8 @@ internal sealed class PopServer
                 MessagesDeleted?.Invoke();
             }
 
+            if (settings.PopImplicitTls)
+                await StartTls();
             await Send("+OK smtp4devlite POP3 server ready");
             while (await ReadCommand() is { } line)
             {

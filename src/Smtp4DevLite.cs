@@ -140,7 +140,7 @@ internal static partial class MailParser
     [GeneratedRegex(@"cid:([^\s""'<>\)]+)", RegexOptions.IgnoreCase)]
     private static partial Regex CidReferenceRegex();
 
-    [GeneratedRegex(@"=\?([^?]+)\?([bqBQ])\?([^?]+)\?=")]
+    [GeneratedRegex(@"=\?([^?]+)\?([bqBQ])\?([^?]+)\?=(?:\s+(?==\?[^?]+\?[bqBQ]\?[^?]+\?=))?")]
     private static partial Regex EncodedWordRegex();
 
     private static byte[] DecodeQuotedPrintable(string value)

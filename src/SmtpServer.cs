@@ -45,8 +45,9 @@ internal sealed class SmtpServer : IAsyncDisposable
         _serverCertificate = settings.ImplicitSsl || settings.EnableStartTls
             ? CertificateProvider.LoadOrCreate(settings) : null;
         _cts = new CancellationTokenSource();
-        _listener = new TcpListener(IPAddress.Parse(settings.BindAddress), settings.Port);
-        _listener.Start();
+        var listener = new TcpListener(IPAddress.Parse(settings.BindAddress), settings.Port);
+        listener.Start();
+        _listener = listener;
         _ = AcceptLoopAsync(settings, new SmtpErrorSimulator(settings), _cts.Token);
     }
 

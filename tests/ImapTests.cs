@@ -37,7 +37,7 @@ public class ImapTests
         client.Send("d FETCH 1:* (UID FLAGS RFC822.SIZE INTERNALDATE)");
         var listing = client.ReadUntil("d OK");
         Assert.Equal(3, listing.Count);
-        Assert.Matches(@"^\* 1 FETCH \(UID 1 FLAGS \(\) RFC822\.SIZE \d+ INTERNALDATE "".+""\)$", listing[0]);
+        Assert.Matches(@"^\* 1 FETCH \(UID 1 FLAGS \(\) RFC822\.SIZE \d+ INTERNALDATE ""\d\d-[A-Z][a-z]{2}-\d{4} \d\d:\d\d:\d\d [+-]\d{4}""\)$", listing[0]);
 
         var header = client.Command("e FETCH 1 BODY[]");
         var size = int.Parse(header.Substring(header.LastIndexOf('{') + 1).TrimEnd('}'));
@@ -83,7 +83,7 @@ public class ImapTests
         client.Send("g FETCH 3:2 (UID)");
         Assert.Equal(["* 2 FETCH (UID 2)", "* 3 FETCH (UID 3)", "g OK FETCH completed"], client.ReadUntil("g OK"));
         client.Send("h UID FETCH 2,3:* (FLAGS)");
-        Assert.Equal(3, client.ReadUntil("h OK UID FETCH").Count);
+        Assert.Equal(["* 2 FETCH (UID 2 FLAGS ())", "* 3 FETCH (UID 3 FLAGS ())", "h OK UID FETCH completed"], client.ReadUntil("h OK"));
         client.Send("i FETCH 0,x:1 (UID)");
         Assert.Single(client.ReadUntil("i OK"));
         Assert.StartsWith("j OK UID STORE", client.Command(@"j UID STORE 2 FLAGS.SILENT (\Deleted)"));

@@ -16,6 +16,7 @@ public class ParserTests
         Assert.Equal("first second", message.Headers["X-Long"]);
         Assert.Equal("(no subject)", MailParser.Create("", [], "X: y\r\n\r\n").Subject);
         Assert.Equal("=?bogus?B?AAAA?=", MailParser.Create("", [], "Subject: =?bogus?B?AAAA?=\r\n\r\n").Subject);
+        Assert.Equal("これは折り返し", MailParser.Create("", [], "Subject: =?utf-8?b?44GT44KM44Gv?=\r\n =?utf-8?b?5oqY44KK6L+U44GX?=\r\n\r\n").Subject);
     }
 
     [Fact]

@@ -44,9 +44,14 @@ public class TlsTests
     }
 
     [Fact]
-    public void ImplicitTlsSmtpMarksTheSessionSecure()
+    public void ImplicitTlsSmtpAndPopHandshakeBeforeTheGreeting()
     {
-        using var host = new Mailhost(new AppSettings { ImplicitSsl = true }).Start();
+        using var host = new Mailhost(new AppSettings { ImplicitSsl = true, PopEnabled = true, PopImplicitTls = true, PopRequireTls = true }).Start();
+        using (var pop = new LineClient(host.Pop.ListeningPort, tls: true))
+        {
+            Assert.StartsWith("+OK", pop.ReadLine());
+            Assert.StartsWith("+OK", pop.Command("USER test"));
+        }
         using var smtp = host.ConnectSmtp(tls: true);
         smtp.Send("EHLO client");
         Assert.DoesNotContain("250-STARTTLS", smtp.ReadUntil("250 "));

@@ -12,7 +12,7 @@ public class WindowCollection;
 [Collection("Window")]
 public class WindowTests
 {
-    private const string Html = "<p><a href=\"https://example.com/x\">x</a><img src=\"https://example.com/i.png\"></p>";
+    private const string Html = "<p><a href=\"https://example.com/x\">x</a><img src=\"https://example.com/i.png\"><img src=\"data:image/png;base64,iVBORw==\"></p>";
 
     internal static void OnUiThread(Action action)
     {
@@ -183,7 +183,8 @@ public class WindowTests
                 pages.SelectedIndex = 3;
                 var check = Find<ListView>(pages.TabPages[3]).Items.Cast<ListViewItem>()
                     .Select(item => string.Join("|", item.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(sub => sub.Text))).ToList();
-                Assert.Equal(["Link|https://example.com/x|", "Image|https://example.com/i.png|Remote"], check);
+                Assert.Equal(["Link|https://example.com/x|", "Image|https://example.com/i.png|Remote",
+                    "Image|data:image/png;base64,iVBORw==|In the message (cid:/data:)"], check);
             });
 
             WithDialog(() => Button(tabs.TabPages[0], "Inspect").PerformClick(), inspector =>
@@ -257,7 +258,7 @@ public class WindowTests
     [Fact]
     public void StartRestoresStoredDataRegistersAtLoginAndFollowsLanguageAndTheme()
     {
-        SaveSettings(change => { change.StartListeningOnLaunch = false; change.StartAutomaticallyAfterLogin = true; });
+        var settings = SaveSettings(change => { change.StartListeningOnLaunch = false; change.StartAutomaticallyAfterLogin = true; });
         var databasePath = TestEnvironment.DatabasePath();
         var database = new PersistentDataStore(databasePath);
         database.SaveMessage(MailParser.Create("a@example.com", ["b@example.com"], "Subject: kept\r\n\r\nx\r\n"), 10);
@@ -278,6 +279,12 @@ public class WindowTests
                 Assert.Equal(Color.FromArgb(32, 32, 32), form.BackColor);
                 using (var run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
                     Assert.Equal("\"" + Application.ExecutablePath + "\"", run!.GetValue("smtp4devlite"));
+                // A port that another program holds gives the error dialog and leaves SMTP stopped.
+                var holder = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, settings.Port);
+                holder.Start();
+                WithDialog(() => Button(form, "待受を開始").PerformClick(), dialog => Assert.Equal("smtp4devlite", dialog.Text));
+                Assert.Equal("SMTP: 停止中 ／ POP: OFF ／ IMAP: OFF", status.Text);
+                holder.Stop();
                 Button(form, "待受を開始").PerformClick();
                 Assert.StartsWith("SMTP: ", status.Text);
                 Assert.EndsWith("で待受中 ／ POP: OFF ／ IMAP: OFF", status.Text);
