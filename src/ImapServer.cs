@@ -115,10 +115,16 @@ internal sealed class ImapServer
             stop.Cancel();
             listener.Stop();
             // Waits for the sessions before disposing the certificate, because a session may still
-            // be negotiating TLS with it.
-            await Task.WhenAll(sessions).ConfigureAwait(false);
-            certificate?.Dispose();
-            stop.Dispose();
+            // be negotiating TLS with it. A faulted session does not keep them from being disposed.
+            try
+            {
+                await Task.WhenAll(sessions).ConfigureAwait(false);
+            }
+            finally
+            {
+                certificate?.Dispose();
+                stop.Dispose();
+            }
         }
     }
 
@@ -283,12 +289,14 @@ internal sealed class ImapServer
             }
             if (command == "STATUS")
             {
-                snapshot = _messages.Snapshot();
-                EnsureUids(snapshot);
-                var unseen = snapshot.Count(message => !Flags(message).Contains(@"\Seen"));
+                // A separate snapshot, so a selected session keeps its message numbers, which change
+                // only with EXPUNGE responses.
+                var current = _messages.Snapshot();
+                EnsureUids(current);
+                var unseen = current.Count(message => !Flags(message).Contains(@"\Seen"));
                 // UIDVALIDITY stays at 1 because UIDs are kept in the store and restored by
                 // EnsureUids. The mailbox name is not checked here.
-                await SendLineAsync($"* STATUS INBOX (MESSAGES {snapshot.Length} UNSEEN {unseen} UIDNEXT {NextUid()} UIDVALIDITY 1)").ConfigureAwait(false);
+                await SendLineAsync($"* STATUS INBOX (MESSAGES {current.Length} UNSEEN {unseen} UIDNEXT {NextUid()} UIDVALIDITY 1)").ConfigureAwait(false);
                 await SendTaggedOkAsync(tag, "STATUS completed").ConfigureAwait(false);
                 return;
             }
@@ -410,6 +418,12 @@ internal sealed class ImapServer
             var tooLarge = length > int.MaxValue || settings.MaxMessageSizeBytes > 0 && length > settings.MaxMessageSizeBytes;
             if (tooLarge && nonSynchronizing)
             {
+                // The client sends a non-synchronizing literal without waiting, so it is read and
+                // discarded before the reply; otherwise its bytes would be taken as commands.
+                if (await ReadLiteralAsync(length, false).ConfigureAwait(false) is null)
+                {
+                    return;
+                }
                 await SendTaggedNoAsync(tag, "[TOOBIG] Message exceeds the configured size limit").ConfigureAwait(false);
                 return;
             }
@@ -458,6 +472,7 @@ internal sealed class ImapServer
             if (selected)
             {
                 snapshot = _messages.Snapshot();
+                EnsureUids(snapshot);
                 await SendLineAsync($"* {snapshot.Length} EXISTS").ConfigureAwait(false);
             }
             MessageAppended?.Invoke(message);
@@ -524,7 +539,11 @@ internal sealed class ImapServer
             }
             if (requested.Contains("FLAGS", StringComparison.OrdinalIgnoreCase))
             {
-                items.Add("FLAGS (" + string.Join(' ', Flags(message)) + ")");
+                // The set is shared with other sessions' STORE, so it is read under the lock.
+                lock (_stateLock)
+                {
+                    items.Add("FLAGS (" + string.Join(' ', Flags(message)) + ")");
+                }
             }
             if (requested.Contains("RFC822.SIZE", StringComparison.OrdinalIgnoreCase))
             {
@@ -740,7 +759,10 @@ internal sealed class ImapServer
     {
         lock (_stateLock)
         {
-            foreach (var message in snapshot)
+            // Messages with stored state are taken first, so a UID handed out to one without it
+            // cannot equal a stored UID still to be loaded.
+            foreach (var message in snapshot.OrderBy(message =>
+                !_uids.ContainsKey(message.UniqueId) && _messages.LoadImapState(message.UniqueId) is null))
             {
                 // State is loaded from the store only the first time this process sees a message.
                 // After that, the in-memory maps are the source.

@@ -133,11 +133,13 @@ internal sealed class MainForm : Form
             }
         };
         // A user close is turned into a minimize, which can hide the window to the tray through
-        // the Resize handler. Only the tray Exit item (which sets _allowExit) or a non-user close,
-        // such as shutdown, really closes the form.
+        // the Resize handler. Only the tray Exit item (which sets _allowExit), a non-user close,
+        // such as shutdown, or a close with neither tray nor notifications on (so no tray icon
+        // would show) really closes the form.
         FormClosing += (_, e) =>
         {
-            if (_allowExit || e.CloseReason != CloseReason.UserClosing)
+            if (_allowExit || e.CloseReason != CloseReason.UserClosing
+                || !_settings.MinimizeToTray && !_settings.ShowBalloonNotification)
                 return;
             e.Cancel = true;
             WindowState = FormWindowState.Minimized;
@@ -716,7 +718,12 @@ internal sealed class MainForm : Form
         var message = SelectedMessage();
         if (message is null) return;
         using var dialog = new SaveFileDialog { Filter = UiText.Get("メールメッセージ (*.eml)|*.eml|すべてのファイル (*.*)|*.*"), FileName = MakeSafeFileName(message.Subject) + ".eml" };
-        if (dialog.ShowDialog(this) == DialogResult.OK) File.WriteAllText(dialog.FileName, message.RawMessage);
+        if (dialog.ShowDialog(this) != DialogResult.OK) return;
+        try { File.WriteAllText(dialog.FileName, message.RawMessage); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            MessageBox.Show(this, UiText.Format($"メールを保存できませんでした。\n\n{ex.Message}"), "smtp4devlite", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
     }
 
     private void OpenSelectedMessage()

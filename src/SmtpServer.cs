@@ -441,7 +441,8 @@ internal sealed class SmtpServer : IAsyncDisposable
                     while (true)
                     {
                         string? dataLine = await ReadLineWithTimeoutAsync();
-                        if (dataLine is null) break;
+                        // A connection closed before the terminating dot line delivers nothing.
+                        if (dataLine is null) return;
                         session.Log.Add(dataLine);
                         if (dataLine == ".") break;
                         if (dataLine.StartsWith("..", StringComparison.Ordinal)) dataLine = dataLine[1..];
@@ -554,7 +555,7 @@ internal sealed class SmtpServer : IAsyncDisposable
     {
         size = 0;
         int index = value.IndexOf("SIZE=", StringComparison.OrdinalIgnoreCase);
-        return index >= 0 && long.TryParse(value[(index + 5)..].Split(' ', StringSplitOptions.RemoveEmptyEntries)[0],
+        return index >= 0 && long.TryParse(value[(index + 5)..].Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault(),
             out size);
     }
 

@@ -6,7 +6,7 @@ public class ImapTests
 {
     private static Mailhost ImapHost(string? databasePath = null, int maximum = 1000)
     {
-        var settings = new AppSettings { ImapEnabled = true, ImapAcceptAnyCredentials = false, ImapUserName = "user", MaxMessagesToKeep = maximum };
+        var settings = new AppSettings { ImapEnabled = true, ImapAcceptAnyCredentials = false, ImapUserName = "user", MaxMessagesToKeep = maximum, MaxMessageSizeBytes = 1000 };
         settings.SetImapPassword("secret");
         return new Mailhost(settings, databasePath).Start();
     }
@@ -55,14 +55,22 @@ public class ImapTests
         Assert.True(deleted.Wait(5000));
         Assert.Equal("first", Assert.Single(host.Store.Snapshot()).Subject);
 
+        host.Send("arrived while selected");
         var raw = "Subject: appended\r\nFrom: carol@example.com\r\nTo: dave@example.com\r\n\r\nbody\r\n";
         Assert.StartsWith("+ ", client.Command($@"i APPEND INBOX (\Flagged) {{{Encoding.UTF8.GetByteCount(raw)}}}"));
         client.Send(raw);
-        Assert.Equal("* 2 EXISTS", client.ReadLine());
+        Assert.Equal("* 3 EXISTS", client.ReadLine());
         Assert.StartsWith("i OK", client.ReadLine());
         Assert.Equal("appended", appended?.Subject);
         Assert.Equal(["dave@example.com"], appended!.Recipients);
-        Assert.Equal(2, host.Database.LoadMessages(10).Length);
+        Assert.Equal(3, host.Database.LoadMessages(10).Length);
+        client.Send("i2 UID FETCH 2:* (UID)");
+        Assert.Equal(["* 2 FETCH (UID 3)", "* 3 FETCH (UID 4)", "i2 OK UID FETCH completed"], client.ReadUntil("i2 OK"));
+        // An oversized non-synchronizing literal is read and dropped, not taken as commands.
+        client.Send("i3 APPEND INBOX {2000+}");
+        client.Send(new string('x', 2000));
+        Assert.StartsWith("i3 NO [TOOBIG]", client.ReadLine());
+        Assert.StartsWith("i4 OK", client.Command("i4 CHECK"));
         Assert.Equal("* BYE smtp4devlite IMAP server signing off", client.Command("j LOGOUT"));
     }
 
@@ -88,6 +96,13 @@ public class ImapTests
         Assert.Single(client.ReadUntil("i OK"));
         Assert.StartsWith("j OK UID STORE", client.Command(@"j UID STORE 2 FLAGS.SILENT (\Deleted)"));
         Assert.Equal("* SEARCH 2", client.Command("k UID SEARCH DELETED"));
+        client.ReadLine();
+        // Another session's expunge does not renumber this session's messages through STATUS.
+        using (var other = Login(host))
+            Assert.Equal("* 2 EXPUNGE", other.Command("a EXPUNGE"));
+        Assert.StartsWith("* STATUS INBOX (MESSAGES 2 ", client.Command("l STATUS INBOX (MESSAGES)"));
+        client.ReadLine();
+        Assert.Equal("* 3 FETCH (UID 3)", client.Command("m FETCH 3 (UID)"));
     }
 
     [Fact]
@@ -138,5 +153,19 @@ public class ImapTests
         using var again = Login(restarted);
         again.Send("d FETCH 1:* (UID FLAGS)");
         Assert.Equal(["* 1 FETCH (UID 1 FLAGS ())", @"* 2 FETCH (UID 2 FLAGS (\Flagged))", "* 3 FETCH (UID 3 FLAGS ())"], again.ReadUntil("d OK").Take(3));
+
+        // A message whose row the database no longer holds gets a UID of its own, not the stored
+        // UID of a message after it.
+        Assert.StartsWith("e OK", again.Command("e UNSELECT"));
+        restarted.Send("four");
+        Assert.StartsWith("+ ", again.Command("f APPEND INBOX {3}"));
+        again.Send("x\r\n");
+        Assert.StartsWith("f OK", again.ReadLine());
+        restarted.Send("six");
+        restarted.Database.DeleteMessages([restarted.Store.Snapshot().Single(message => message.Subject == "four").UniqueId]);
+        again.Send("g SELECT INBOX");
+        again.ReadUntil("g OK");
+        again.Send("h FETCH 4:* (UID)");
+        Assert.Equal(["* 4 FETCH (UID 7)", "* 5 FETCH (UID 5)", "* 6 FETCH (UID 6)"], again.ReadUntil("h OK").Take(3));
     }
 }

@@ -258,7 +258,12 @@ public class WindowTests
     [Fact]
     public void StartRestoresStoredDataRegistersAtLoginAndFollowsLanguageAndTheme()
     {
-        var settings = SaveSettings(change => { change.StartListeningOnLaunch = false; change.StartAutomaticallyAfterLogin = true; });
+        var settings = SaveSettings(change =>
+        {
+            change.StartListeningOnLaunch = false;
+            change.StartAutomaticallyAfterLogin = true;
+            change.MinimizeToTray = change.ShowBalloonNotification = false;
+        });
         var databasePath = TestEnvironment.DatabasePath();
         var database = new PersistentDataStore(databasePath);
         database.SaveMessage(MailParser.Create("a@example.com", ["b@example.com"], "Subject: kept\r\n\r\nx\r\n"), 10);
@@ -289,7 +294,9 @@ public class WindowTests
                 Assert.StartsWith("SMTP: ", status.Text);
                 Assert.EndsWith("で待受中 ／ POP: OFF ／ IMAP: OFF", status.Text);
                 Assert.Equal(AppTheme.Success, status.ForeColor);
-                Tray(form).ContextMenuStrip.Items.Cast<ToolStripItem>().Single(item => item.Text == "終了").PerformClick();
+                // With neither the tray nor notifications on, closing the window quits.
+                form.Close();
+                Assert.True(form.IsDisposed);
             });
         }
         finally
