@@ -1,4 +1,3 @@
-using Microsoft.Win32;
 using Forms = System.Windows.Forms;
 
 namespace Smtp4DevLite;

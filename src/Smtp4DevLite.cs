@@ -1,20 +1,7 @@
-using System.CodeDom.Compiler;
 using System.Globalization;
-using System.IO.Compression;
 using System.Net;
-using System.Net.Mail;
-using System.Net.Sockets;
-using System.Runtime;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using System.Text.RegularExpressions;
-using Microsoft.Data.Sqlite;
-using Microsoft.Win32;
-using Microsoft.Toolkit.Uwp.Notifications;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 using MimeKit;
 
 namespace Smtp4DevLite;

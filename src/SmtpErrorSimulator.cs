@@ -1,6 +1,4 @@
-using System;
 using System.Security.Cryptography;
-using System.Threading;
 
 namespace Smtp4DevLite;
 
