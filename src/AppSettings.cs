@@ -67,11 +67,11 @@ internal sealed class AppSettings
     public UiLanguage Language { get; set; }
     /// <summary>Whether the application starts automatically after the user logs in.</summary>
     public bool StartAutomaticallyAfterLogin { get; set; }
-    /// <summary>Whether to open a new window when clicking a desktop notification.</summary>
+    /// <summary>Whether clicking a new-mail notification opens the newest message in the inspector instead of the viewer.</summary>
     public bool InspectFromNotification { get; set; }
-    /// <summary>Whether received messages are opened automatically in the inspector.</summary>
+    /// <summary>Whether received messages are opened automatically in the viewer.</summary>
     public bool AutomaticallyViewMessage { get; set; }
-    /// <summary>Whether the message detail view is selected automatically for new messages.</summary>
+    /// <summary>Whether received messages are opened automatically in the inspector.</summary>
     public bool AutomaticallyInspectMessage { get; set; }
     /// <summary>Whether double-clicking a message opens the inspector.</summary>
     public bool DoubleClickOpensInspector { get; set; }
@@ -111,7 +111,7 @@ internal sealed class AppSettings
     public string OAuthUserName { get; set; } = string.Empty;
     /// <summary>SHA-256 hash of the required OAuth2 Bearer token.</summary>
     public string OAuthAccessTokenHash { get; set; } = string.Empty;
-    /// <summary>The required OAuth2 Bearer token entered in the UI-never persisted (see <see cref="OAuthAccessTokenHash"/>).</summary>
+    /// <summary>The required OAuth2 Bearer token entered in the UI; never persisted (see <see cref="OAuthAccessTokenHash"/>).</summary>
     [JsonIgnore]
     public string OAuthAccessToken { get; set; } = string.Empty;
     /// <summary>Whether <c>XOAUTH2</c> is advertised only over a secure connection.</summary>
@@ -271,7 +271,7 @@ internal sealed class AppSettings
     /// <summary>Whether an OAuth2 Bearer token is currently stored.</summary>
     public bool HasOAuthAccessToken => !string.IsNullOrEmpty(OAuthAccessTokenHash);
 
-    /// <summary>Hashes and stores a new OAuth2 Bearer token-the plaintext token is never persisted.</summary>
+    /// <summary>Hashes and stores a new OAuth2 Bearer token; the plaintext token is never persisted.</summary>
     public void SetOAuthAccessToken(string token)
     {
         if (string.IsNullOrEmpty(token))

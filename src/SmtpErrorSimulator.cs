@@ -4,7 +4,6 @@ namespace Smtp4DevLite;
 
 /// <summary>
 /// Represents the context used to select an SMTP error simulation.
-/// SMTP Error Simulation Context
 /// </summary>
 internal readonly record struct SmtpSimulationContext(string Sender = "", string Recipient = "", string Subject = "");
 
@@ -23,7 +22,6 @@ internal enum SmtpSimulationResult
 
 /// <summary>
 /// Determines whether a configured SMTP error simulation should affect a transaction.
-/// Simulates SMTP Errors
 /// </summary>
 internal sealed class SmtpErrorSimulator
 {
@@ -32,14 +30,12 @@ internal sealed class SmtpErrorSimulator
 
     /// <summary>
     /// Initializes a new simulator.
-    /// Initializes SMTP Error Simulator
     /// </summary>
     /// <param name="settings">The application settings to use.</param>
     public SmtpErrorSimulator(AppSettings settings) => _settings = settings;
 
     /// <summary>
     /// Determines whether the simulation should trigger.
-    /// Determines Simulation Trigger
     /// </summary>
     /// <param name="stage">The SMTP stage.</param>
     /// <param name="context">The simulation context.</param>
@@ -63,8 +59,7 @@ internal sealed class SmtpErrorSimulator
     }
 
     /// <summary>
-    /// Matches.
-    /// Matches Filter
+    /// Determines whether the value contains the filter text, ignoring case; a blank filter matches anything.
     /// </summary>
     /// <param name="filter">The filter.</param>
     /// <param name="value">The value.</param>

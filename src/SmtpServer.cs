@@ -9,8 +9,7 @@ using System.Text;
 namespace Smtp4DevLite;
 
 /// <summary>
-/// Provides SMTP/local SMTP server functionality.
-/// SMTP Server
+/// Receives mail over SMTP and reports each session and message it captures.
 /// </summary>
 internal sealed class SmtpServer : IAsyncDisposable
 {
@@ -59,8 +58,7 @@ internal sealed class SmtpServer : IAsyncDisposable
     }
 
     /// <summary>
-    /// Performs the AcceptLoop operation.
-    /// SMTP Server
+    /// Accepts connections until the token is cancelled and handles each on its own task.
     /// </summary>
     /// <param name="settings">The application settings to use.</param>
     /// <param name="simulator">The simulator.</param>
@@ -86,8 +84,7 @@ internal sealed class SmtpServer : IAsyncDisposable
     }
 
     /// <summary>
-    /// Performs the HandleClient operation.
-    /// SMTP Server
+    /// Runs one SMTP session from the greeting to QUIT, a disconnect or a timeout.
     /// </summary>
     /// <param name="client">The client.</param>
     /// <param name="settings">The application settings to use.</param>
@@ -134,10 +131,6 @@ internal sealed class SmtpServer : IAsyncDisposable
                 await writer.WriteLineAsync(text);
             }
 
-            /// <summary>
-            /// Performs the SimulateError operation.
-            /// </summary>
-            /// <param name="stage">The stage.</param>
             async Task<SmtpSimulationResult> SimulateErrorAsync(
                 SmtpSimulationStage stage, SmtpSimulationContext context = default)
             {
@@ -518,11 +511,11 @@ internal sealed class SmtpServer : IAsyncDisposable
     }
 
     /// <summary>
-    /// Initializes an SSL/TLS encrypted stream.
+    /// Runs the server side of a TLS handshake over the stream.
     /// </summary>
     /// <param name="stream">The stream.</param>
     /// <param name="token">The cancellation token.</param>
-    /// <returns>SSL Stream</returns>
+    /// <returns>The encrypted stream.</returns>
     private async Task<SslStream> EnableTlsAsync(Stream stream, CancellationToken token)
     {
         X509Certificate2 certificate = _serverCertificate ?? throw new InvalidOperationException(
@@ -538,11 +531,10 @@ internal sealed class SmtpServer : IAsyncDisposable
     }
 
     /// <summary>
-    /// Attempts to get the declared.
-    /// SMTP Server
+    /// Attempts to get the size declared by the SIZE parameter of MAIL FROM.
     /// </summary>
-    /// <param name="value">The value.</param>
-    /// <param name="size">The size.</param>
+    /// <param name="value">The MAIL FROM argument.</param>
+    /// <param name="size">The declared size.</param>
     /// <returns>true if the operation succeeds; otherwise, false.</returns>
     private static bool TryGetDeclaredSize(string value, out long size)
     {
@@ -553,10 +545,9 @@ internal sealed class SmtpServer : IAsyncDisposable
     }
 
     /// <summary>
-    /// Determines whether the mail parameter condition is present.
-    /// SMTP Server
+    /// Determines whether the MAIL FROM argument carries the named parameter after the address.
     /// </summary>
-    /// <param name="value">The value.</param>
+    /// <param name="value">The MAIL FROM argument.</param>
     /// <param name="parameterName">The parameter name.</param>
     /// <returns>true if the condition is present; otherwise, false.</returns>
     private static bool HasMailParameter(string value, string parameterName)
@@ -569,18 +560,17 @@ internal sealed class SmtpServer : IAsyncDisposable
     }
 
     /// <summary>
-    /// Determines whether the contains non ascii condition is present.
+    /// Determines whether the value holds a character outside ASCII.
     /// </summary>
     /// <param name="value">The value.</param>
-    /// <returns>true if the condition is present; otherwise, false.</returns>
+    /// <returns>true if it does; otherwise, false.</returns>
     private static bool ContainsNonAscii(string value) => value.Any(character => character > 127);
 
     /// <summary>
-    /// Determines whether the contains non ascii headers condition is present.
-    /// SMTP Server
+    /// Determines whether the message's header block holds a character outside ASCII.
     /// </summary>
     /// <param name="message">The message.</param>
-    /// <returns>true if the condition is present; otherwise, false.</returns>
+    /// <returns>true if it does; otherwise, false.</returns>
     private static bool ContainsNonAsciiHeaders(string message)
     {
         int headerEnd = message.IndexOf("\r\n\r\n", StringComparison.Ordinal);
@@ -588,11 +578,10 @@ internal sealed class SmtpServer : IAsyncDisposable
     }
 
     /// <summary>
-    /// Sanitizes the response.
-    /// SMTP Server
+    /// Turns the configured text into a single response line.
     /// </summary>
     /// <param name="value">The value.</param>
-    /// <returns>Sanitize Response</returns>
+    /// <returns>The text on one line, or a default text when it is blank.</returns>
     private static string SanitizeResponse(string value)
     {
         string sanitized = value.Replace('\r', ' ').Replace('\n', ' ').Trim();
@@ -600,8 +589,7 @@ internal sealed class SmtpServer : IAsyncDisposable
     }
 
     /// <summary>
-    /// Attempts to validate the o auth.
-    /// SMTP Server
+    /// Attempts to validate an XOAUTH2 or OAUTHBEARER initial response.
     /// </summary>
     /// <param name="base64Payload">The base64 payload.</param>
     /// <param name="settings">The application settings to use.</param>
