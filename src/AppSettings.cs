@@ -276,8 +276,7 @@ internal sealed class AppSettings
     {
         if (string.IsNullOrEmpty(token))
             return;
-        OAuthAccessTokenHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
-            System.Text.Encoding.UTF8.GetBytes(token)));
+        OAuthAccessTokenHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(token)));
         OAuthAccessToken = string.Empty;
     }
 
@@ -287,7 +286,7 @@ internal sealed class AppSettings
         if (string.IsNullOrEmpty(OAuthAccessTokenHash))
             return false;
         var stored = Convert.FromHexString(OAuthAccessTokenHash);
-        var presented = System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(token));
-        return System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(stored, presented);
+        var presented = SHA256.HashData(Encoding.UTF8.GetBytes(token));
+        return CryptographicOperations.FixedTimeEquals(stored, presented);
     }
 }

@@ -454,7 +454,7 @@ internal sealed class ImapServer
                 date = parsed.LocalDateTime;
             }
             var message = MailParser.CreateFromRaw(raw, date);
-            this._messages.Add(message);
+            _messages.Add(message);
             // The UID is assigned before flags are saved for the new message.
             EnsureUids(new[] { message });
             foreach (Match flagMatch in Regex.Matches(match.Groups["flags"].Value, @"\\[A-Za-z]+"))
@@ -829,9 +829,9 @@ internal sealed class ImapServer
     private IEnumerable<int> ResolveSet(string set, ReceivedMessage[] snapshot, bool byUid)
     {
         // This is the value of "*": the highest UID for UID commands, otherwise the message count.
-        var maximum = checked((uint)(byUid && snapshot.Length > 0
+        var maximum = byUid && snapshot.Length > 0
             ? snapshot.Max(message => Uid(message))
-            : (uint)snapshot.Length));
+            : (uint)snapshot.Length;
         var ranges = new List<(uint Start, uint End)>();
         foreach (var part in set.Split(',', StringSplitOptions.RemoveEmptyEntries))
         {

@@ -48,7 +48,7 @@ internal sealed class PopServer
         // handed a certificate another session may dispose mid-handshake.
         X509Certificate2? certificate = null;
         var listener = new TcpListener(
-            System.Net.IPAddress.Parse(config.PopBindAddress), config.PopPort);
+            IPAddress.Parse(config.PopBindAddress), config.PopPort);
         // On any setup failure, the certificate and the listener are released before rethrowing,
         // and _listener stays null.
         try

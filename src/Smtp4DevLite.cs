@@ -71,8 +71,8 @@ internal static partial class MailParser
 
     public static ReceivedMessage Create(string from, IReadOnlyList<string> recipients, string raw, DateTime receivedAt)
     {
-        var cleared = ParseHeaders(raw).TryGetValue("Subject", out var subject) ? DecodeHeader(subject) : UiText.Get("(件名なし)");
-        return new(receivedAt, from, recipients.ToArray(), cleared, raw);
+        var decodedSubject = ParseHeaders(raw).TryGetValue("Subject", out var subject) ? DecodeHeader(subject) : UiText.Get("(件名なし)");
+        return new(receivedAt, from, recipients.ToArray(), decodedSubject, raw);
     }
 
     public static ReceivedMessage CreateFromRaw(string raw, DateTime receivedAt)

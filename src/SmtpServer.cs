@@ -18,13 +18,11 @@ internal sealed class SmtpServer : IAsyncDisposable
     private X509Certificate2? _serverCertificate;
     public bool IsListening => _listener is not null;
 
-#pragma warning disable CS0067
     public event Action<ReceivedMessage, SmtpSession>? MessageReceived;
     public event Action<SmtpSession>? SessionStarted;
     public event Action<SmtpSession>? SessionUpdated;
     public event Action<Exception>? ListenerFailed;
     public event Action<string>? DiagnosticMessage;
-#pragma warning restore CS0067
 
     /// <summary>
     /// Starts listening for SMTP connections.
