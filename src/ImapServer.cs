@@ -416,23 +416,12 @@ internal sealed class ImapServer
             // A byte array cannot exceed int.MaxValue. A MaxMessageSizeBytes of zero or less means
             // no configured limit.
             var tooLarge = length > int.MaxValue || settings.MaxMessageSizeBytes > 0 && length > settings.MaxMessageSizeBytes;
-            if (tooLarge && nonSynchronizing)
-            {
-                // The client sends a non-synchronizing literal without waiting, so it is read and
-                // discarded before the reply; otherwise its bytes would be taken as commands.
-                if (await ReadLiteralAsync(length, false).ConfigureAwait(false) is null)
-                {
-                    return;
-                }
-                await SendTaggedNoAsync(tag, "[TOOBIG] Message exceeds the configured size limit").ConfigureAwait(false);
-                return;
-            }
             if (!nonSynchronizing)
             {
                 await SendLineAsync("+ Ready for literal data").ConfigureAwait(false);
             }
-            // An oversized synchronizing literal is still read but not kept, so the next command
-            // line starts right after it.
+            // An oversized literal is still read but not kept, so the next command line starts
+            // right after it; a non-synchronizing one arrives without waiting for any reply.
             var data = await ReadLiteralAsync(length, !tooLarge).ConfigureAwait(false);
             // Null means the connection closed or the literal was not followed by CRLF. The
             // command then ends with no tagged reply.
