@@ -748,16 +748,24 @@ internal sealed class ImapServer
     {
         lock (_stateLock)
         {
+            // State is loaded from the store only the first time this process sees a message.
+            // After that, the in-memory maps are the source.
+            var storedStates = new Dictionary<string, (uint Uid, string[] Flags)?>(StringComparer.Ordinal);
+            foreach (var message in snapshot)
+            {
+                if (!_uids.ContainsKey(message.UniqueId))
+                {
+                    storedStates[message.UniqueId] = _messages.LoadImapState(message.UniqueId);
+                }
+            }
             // Messages with stored state are taken first, so a UID handed out to one without it
             // cannot equal a stored UID still to be loaded.
             foreach (var message in snapshot.OrderBy(message =>
-                !_uids.ContainsKey(message.UniqueId) && _messages.LoadImapState(message.UniqueId) is null))
+                storedStates.TryGetValue(message.UniqueId, out var state) && state is null))
             {
-                // State is loaded from the store only the first time this process sees a message.
-                // After that, the in-memory maps are the source.
                 if (!_uids.ContainsKey(message.UniqueId))
                 {
-                    var stored = _messages.LoadImapState(message.UniqueId);
+                    var stored = storedStates[message.UniqueId];
                     var uid = stored?.Uid ?? _nextUid;
                     _uids[message.UniqueId] = uid;
                     _flags[message.UniqueId] = stored is null
